@@ -1,0 +1,92 @@
+using System;
+using Castle.Core.Resource;
+using Castle.MicroKernel.Registration;
+using Castle.Windsor;
+using CacheProviderInterfaces;
+using System.Collections;
+using Castle.Windsor.Installer;
+using Castle.Windsor.Configuration.Interpreters;
+
+namespace DIContainerProvider
+{
+    public class WindsorContainerProvider : IDependencyInjectionContainer
+    {
+        private IWindsorContainer _windsorContainer;
+
+        public WindsorContainerProvider(string configurationPath)
+        {
+            InitializeWindsorContainer(configurationPath);
+        }
+
+        public T Resolve<T>()
+        {
+            return _windsorContainer.Resolve<T>();
+        }
+
+        public T Resolve<T>(IDictionary arguments)
+        {
+            return _windsorContainer.Resolve<T>(arguments);
+        }
+
+        public T Resolve<T>(object argumentsAsAnonymousType)
+        {
+            return _windsorContainer.Resolve<T>(argumentsAsAnonymousType);
+        }
+
+        public T Resolve<T>(string key)
+        {
+            return _windsorContainer.Resolve<T>(key);
+        }
+
+        public object Resolve(Type service)
+        {
+            return _windsorContainer.Resolve(service);
+        }
+
+        public T Resolve<T>(string key, IDictionary arguments)
+        {
+            return _windsorContainer.Resolve<T>(key, arguments);
+        }
+
+        public object Resolve(string key, IDictionary arguments)
+        {
+            return _windsorContainer.Resolve(key, arguments);
+        }
+
+        public object Resolve(Type service, IDictionary arguments)
+        {
+            return _windsorContainer.Resolve(service, arguments);
+        }
+
+        public object Resolve(string key, Type service, IDictionary arguments)
+        {
+            return _windsorContainer.Resolve(key, service, arguments);
+        }
+
+        public T Resolve<T>(string key, object argumentsAsAnonymousType)
+        {
+            return _windsorContainer.Resolve<T>(key, argumentsAsAnonymousType);
+        }
+
+        public void InitializeWindsorContainer(string configurationPath)
+        {
+            IResource resource;
+
+            if (configurationPath.StartsWith("assembly://", StringComparison.InvariantCultureIgnoreCase))
+                resource = new AssemblyResource(configurationPath);
+            else
+                resource = new FileResource(configurationPath);
+
+            IConfigurationInterpreter interpreter = new XmlInterpreter(resource);
+
+            if (_windsorContainer == null)
+                _windsorContainer = new WindsorContainer();
+            _windsorContainer.Install(Configuration.FromXml(resource));
+        }
+
+        public void RegisterType(Type type, object instance)
+        {
+            _windsorContainer.Register(Component.For(type).Instance(instance));
+        }
+    }
+}

@@ -1,0 +1,14 @@
+namespace CacheProviderEntities
+{
+    public enum CacheDependencyTypes
+    {
+        File = 0, FileNCacheKey, SQLDependency
+    }
+
+    public enum Database
+    {
+        SqlServer,
+        Oracle,
+        RavenDB
+    }
+}

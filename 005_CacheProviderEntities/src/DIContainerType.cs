@@ -1,0 +1,8 @@
+namespace CacheProviderEntities
+{
+    public enum DIContainerType
+    {
+        WindsorCastle,
+        Unity
+    }
+}
