@@ -137,7 +137,7 @@ namespace CacheProvider
                 case Database.Oracle:
                     restrictions[1] = table;
                     break;
-                case Database.MSSqlServer:
+                case Database.SqlServer:
                 default:
                     if (table.Contains("."))
                     {
@@ -269,7 +269,7 @@ namespace CacheProvider
 
                 if (areVersionsSame)
                 {
-                    if (depInfo.DependencyData.CacheDependencyType == CacheDependencyTypes.DatabaseDependency)
+                    if (depInfo.DependencyData.CacheDependencyType == CacheDependencyTypes.SQLDependency)
                     {
                         //Remove Change notification only if cacheItemVersions are the same and the cache Dependency is of type
                         //Database dependency(otherwise, the change notification will by done by the service polling the database)
@@ -392,7 +392,7 @@ namespace CacheProvider
                         }
                     }
 
-                    if (depInfo.DependencyData.CacheDependencyType == CacheDependencyTypes.DatabaseDependency)
+                    if (depInfo.DependencyData.CacheDependencyType == CacheDependencyTypes.SQLDependency)
                     {
                         //Remove Change notification only if cacheItemVersions are the same and the cache Dependency is of type
                         //Database dependency(otherwise, the change notification will by done by the service polling the database)
@@ -540,7 +540,7 @@ namespace CacheProvider
                 {
                     if (depInfo != null)
                     {
-                        if (depInfo.DependencyData.CacheDependencyType == CacheDependencyTypes.DatabaseDependency)
+                        if (depInfo.DependencyData.CacheDependencyType == CacheDependencyTypes.SQLDependency)
                         {
                             //Remove Change notification only if cacheItemVersions are the same and the cache Dependency is of type
                             //Database dependency(otherwise, the change notification will by done by the service polling the database)

@@ -44,13 +44,13 @@ namespace CacheProvider
         public override CacheDependencyStatus StartMonitoring(string dbConnectionString)
         {
             CacheDependencyStatus dependencyListeningStatus =
-                CacheDependencyStatus.NotAvailable;
+                CacheDependencyStatus.Unknown;
 
             string constructedDbconnectionString = GetFormattedConnectionString(dbConnectionString);
 
             if (string.IsNullOrEmpty(constructedDbconnectionString))
             {
-                dependencyListeningStatus = CacheDependencyStatus.Failed;
+                dependencyListeningStatus = CacheDependencyStatus.InvalidConnectionString;
                 return dependencyListeningStatus;
             }
 
@@ -63,9 +63,9 @@ namespace CacheProvider
                 {
                     MonitoringInfo monitoringInfo = _monitoringDictionary[(constructedDbconnectionString)] as MonitoringInfo;
 
-                    if (monitoringInfo != null && CacheDependencyStatus.Started == monitoringInfo.Status)
+                    if (monitoringInfo != null && CacheDependencyStatus.MonitoringStarted == monitoringInfo.Status)
                     {
-                        dependencyListeningStatus = CacheDependencyStatus.AlreadyAvailable;
+                        dependencyListeningStatus = CacheDependencyStatus.AlreadyMonitoring;
                         return dependencyListeningStatus;
                     }
                 }
@@ -76,7 +76,7 @@ namespace CacheProvider
                 {
                     MonitoringInfo monitoringInfo = new MonitoringInfo();
 
-                    monitoringInfo.Status = CacheDependencyStatus.Started;
+                    monitoringInfo.Status = CacheDependencyStatus.MonitoringStarted;
                     monitoringInfo.MonitoringStartTime = DateTime.UtcNow;
 
                     if (_monitoringDictionary.Contains(constructedDbconnectionString))
@@ -88,7 +88,7 @@ namespace CacheProvider
                         _monitoringDictionary.Add(constructedDbconnectionString, monitoringInfo);
                     }
 
-                    dependencyListeningStatus = CacheDependencyStatus.Started;
+                    dependencyListeningStatus = CacheDependencyStatus.MonitoringStarted;
                 }
             }
 
@@ -103,13 +103,13 @@ namespace CacheProvider
         public override CacheDependencyStatus StopMonitoring(string dbConnectionString)
         {
             CacheDependencyStatus dependencyListeningStatus =
-                CacheDependencyStatus.NotAvailable;
+                CacheDependencyStatus.Unknown;
 
             string constructedDbconnectionString = GetFormattedConnectionString(dbConnectionString);
 
             if (string.IsNullOrEmpty(constructedDbconnectionString))
             {
-                dependencyListeningStatus = CacheDependencyStatus.Failed;
+                dependencyListeningStatus = CacheDependencyStatus.InvalidConnectionString;
                 return dependencyListeningStatus;
             }
 
@@ -126,13 +126,13 @@ namespace CacheProvider
                         if (succeeded)
                         {
                             _monitoringDictionary.Remove(constructedDbconnectionString);
-                            dependencyListeningStatus = CacheDependencyStatus.Stopped;
+                            dependencyListeningStatus = CacheDependencyStatus.MonitoringStopped;
                         }
                     }
                 }
                 else
                 {
-                    dependencyListeningStatus = CacheDependencyStatus.DoesnotExists;
+                    dependencyListeningStatus = CacheDependencyStatus.NotRegistered;
                 }
             }
 
@@ -162,7 +162,7 @@ namespace CacheProvider
                 return;
             }
 
-            if (!dependencyInfo.CacheDependencyType.Equals(CacheDependencyTypes.DatabaseDependency))
+            if (!dependencyInfo.CacheDependencyType.Equals(CacheDependencyTypes.SQLDependency))
             {
                 throw new ArgumentException("dependencyInfo.CacheDependencyType");
             }

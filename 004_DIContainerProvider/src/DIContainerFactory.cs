@@ -12,7 +12,7 @@ namespace DIContainerProvider
 
             switch (containerType)
             {
-                case DIContainerType.Windsor:
+                case DIContainerType.WindsorCastle:
                     if (containerParams.Count() == 1 && containerParams[0].GetType() == typeof(string))
                     {
                         string configPath = containerParams[0].ToString();

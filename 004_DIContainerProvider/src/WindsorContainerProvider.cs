@@ -1,10 +1,13 @@
 using System;
 using Castle.Core.Resource;
+using Castle.MicroKernel;
 using Castle.MicroKernel.Registration;
 using Castle.Windsor;
 using CacheProviderInterfaces;
 using System.Collections;
+using System.Linq;
 using Castle.Windsor.Installer;
+using Castle.Windsor.Configuration;
 using Castle.Windsor.Configuration.Interpreters;
 
 namespace DIContainerProvider
@@ -25,12 +28,12 @@ namespace DIContainerProvider
 
         public T Resolve<T>(IDictionary arguments)
         {
-            return _windsorContainer.Resolve<T>(arguments);
+            return _windsorContainer.Resolve<T>(ToArguments(arguments));
         }
 
         public T Resolve<T>(object argumentsAsAnonymousType)
         {
-            return _windsorContainer.Resolve<T>(argumentsAsAnonymousType);
+            return _windsorContainer.Resolve<T>(Arguments.FromProperties(argumentsAsAnonymousType));
         }
 
         public T Resolve<T>(string key)
@@ -45,27 +48,27 @@ namespace DIContainerProvider
 
         public T Resolve<T>(string key, IDictionary arguments)
         {
-            return _windsorContainer.Resolve<T>(key, arguments);
+            return _windsorContainer.Resolve<T>(key, ToArguments(arguments));
         }
 
         public object Resolve(string key, IDictionary arguments)
         {
-            return _windsorContainer.Resolve(key, arguments);
+            return _windsorContainer.Resolve(key, typeof(object), ToArguments(arguments));
         }
 
         public object Resolve(Type service, IDictionary arguments)
         {
-            return _windsorContainer.Resolve(service, arguments);
+            return _windsorContainer.Resolve(service, ToArguments(arguments));
         }
 
         public object Resolve(string key, Type service, IDictionary arguments)
         {
-            return _windsorContainer.Resolve(key, service, arguments);
+            return _windsorContainer.Resolve(key, service, ToArguments(arguments));
         }
 
         public T Resolve<T>(string key, object argumentsAsAnonymousType)
         {
-            return _windsorContainer.Resolve<T>(key, argumentsAsAnonymousType);
+            return _windsorContainer.Resolve<T>(key, Arguments.FromProperties(argumentsAsAnonymousType));
         }
 
         public void InitializeWindsorContainer(string configurationPath)
@@ -87,6 +90,12 @@ namespace DIContainerProvider
         public void RegisterType(Type type, object instance)
         {
             _windsorContainer.Register(Component.For(type).Instance(instance));
+        }
+
+        private static Arguments ToArguments(IDictionary arguments)
+        {
+            return new Arguments().Add(arguments.Cast<DictionaryEntry>()
+                .Select(entry => new System.Collections.Generic.KeyValuePair<object, object>(entry.Key, entry.Value)));
         }
     }
 }

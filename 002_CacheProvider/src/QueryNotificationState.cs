@@ -3,8 +3,9 @@ using System.Data.SqlClient;
 
 namespace CacheProvider
 {
-    internal class SqlNotificationState
+    internal class QueryNotificationState
     {
+        public string Id { get; set; }
         public Timer Sender { get; set; }
         public SqlDependency DependencyInstance { get; set; }
         public SqlNotificationEventArgs NotificationEventArgs { get; set; }
