@@ -10,24 +10,24 @@ namespace Microsoft.ApplicationServer.Caching
     {
         private const int SystemRegionCount = 16;
         private static readonly TimeSpan DefaultLockTimeout = TimeSpan.FromSeconds(300);
-        private readonly object gate = new object();
-        private readonly Dictionary<string, Dictionary<string, Entry>> regions = new Dictionary<string, Dictionary<string, Entry>>();
+        private readonly object _gate = new object();
+        private readonly Dictionary<string, Dictionary<string, Entry>> _regions = new Dictionary<string, Dictionary<string, Entry>>();
 
         internal DataCache()
         {
-            foreach (var name in this.GetSystemRegions())
+            foreach (var name in GetSystemRegions())
             {
-                this.regions.Add(name, new Dictionary<string, Entry>());
+                _regions.Add(name, new Dictionary<string, Entry>());
             }
         }
 
         /// <summary>Stores or overwrites an item, dropping any lock on it; returns its new version.</summary>
         public DataCacheItemVersion Put(string key, object value, TimeSpan timeout, IEnumerable<DataCacheTag> tags, string region)
         {
-            lock (this.gate)
+            lock (_gate)
             {
                 var entry = new Entry(value, tags, timeout);
-                this.RegionOf(key, region)[key] = entry;
+                RegionOf(key, region)[key] = entry;
                 return entry.Version;
             }
         }
@@ -35,9 +35,9 @@ namespace Microsoft.ApplicationServer.Caching
         /// <summary>Returns the item's value, or null when it is absent.</summary>
         public object Get(string key, string region)
         {
-            lock (this.gate)
+            lock (_gate)
             {
-                var entry = this.Find(key, region);
+                var entry = Find(key, region);
                 return entry == null ? null : entry.Value;
             }
         }
@@ -45,21 +45,21 @@ namespace Microsoft.ApplicationServer.Caching
         /// <summary>Returns the item with its current version, or null when it is absent.</summary>
         public DataCacheItem GetCacheItem(string key, string region)
         {
-            lock (this.gate)
+            lock (_gate)
             {
-                var entry = this.Find(key, region);
+                var entry = Find(key, region);
                 return entry == null
                     ? null
-                    : new DataCacheItem(key, entry.Value, region ?? this.GetSystemRegionName(key), entry.Tags.ToArray(), entry.Version);
+                    : new DataCacheItem(key, entry.Value, region ?? GetSystemRegionName(key), entry.Tags.ToArray(), entry.Version);
             }
         }
 
         /// <summary>Locks the item for the timeout (Zero = 300 seconds) and returns its value.</summary>
         public object GetAndLock(string key, TimeSpan timeout, out DataCacheLockHandle lockHandle, string region, bool forceLock)
         {
-            lock (this.gate)
+            lock (_gate)
             {
-                var entry = this.FindExisting(key, region);
+                var entry = FindExisting(key, region);
                 if (entry.IsLocked() && !forceLock)
                 {
                     throw new DataCacheException(DataCacheErrorCode.ObjectLocked, "The object with key '" + key + "' is locked.");
@@ -76,49 +76,49 @@ namespace Microsoft.ApplicationServer.Caching
         /// <summary>Stores a new value in an item locked by the handle, releases the lock and returns the new version.</summary>
         public DataCacheItemVersion PutAndUnlock(string key, object value, DataCacheLockHandle lockHandle, TimeSpan timeout, IEnumerable<DataCacheTag> tags, string region)
         {
-            lock (this.gate)
+            lock (_gate)
             {
-                this.CheckLock(this.FindExisting(key, region), key, lockHandle);
-                return this.Put(key, value, timeout, tags, region);
+                CheckLock(FindExisting(key, region), key, lockHandle);
+                return Put(key, value, timeout, tags, region);
             }
         }
 
         /// <summary>Removes the item; false when it was absent.</summary>
         public bool Remove(string key, string region)
         {
-            lock (this.gate)
+            lock (_gate)
             {
-                return this.Find(key, region) != null && this.RegionOf(key, region).Remove(key);
+                return Find(key, region) != null && RegionOf(key, region).Remove(key);
             }
         }
 
         /// <summary>Removes an item locked by the handle; false when it was absent.</summary>
         public bool Remove(string key, DataCacheLockHandle lockHandle, string region)
         {
-            lock (this.gate)
+            lock (_gate)
             {
-                var entry = this.Find(key, region);
+                var entry = Find(key, region);
                 if (entry == null)
                 {
                     return false;
                 }
 
-                this.CheckLock(entry, key, lockHandle);
-                return this.RegionOf(key, region).Remove(key);
+                CheckLock(entry, key, lockHandle);
+                return RegionOf(key, region).Remove(key);
             }
         }
 
         /// <summary>Creates a user region; false when it already existed.</summary>
         public bool CreateRegion(string region)
         {
-            lock (this.gate)
+            lock (_gate)
             {
-                if (this.regions.ContainsKey(region))
+                if (_regions.ContainsKey(region))
                 {
                     return false;
                 }
 
-                this.regions.Add(region, new Dictionary<string, Entry>());
+                _regions.Add(region, new Dictionary<string, Entry>());
                 return true;
             }
         }
@@ -126,18 +126,18 @@ namespace Microsoft.ApplicationServer.Caching
         /// <summary>Removes a user region (a system region is only cleared); false when it did not exist.</summary>
         public bool RemoveRegion(string region)
         {
-            lock (this.gate)
+            lock (_gate)
             {
                 Dictionary<string, Entry> items;
-                if (region == null || !this.regions.TryGetValue(region, out items))
+                if (region == null || !_regions.TryGetValue(region, out items))
                 {
                     return false;
                 }
 
                 items.Clear();
-                if (!this.GetSystemRegions().Contains(region))
+                if (!GetSystemRegions().Contains(region))
                 {
-                    this.regions.Remove(region);
+                    _regions.Remove(region);
                 }
 
                 return true;
@@ -147,9 +147,9 @@ namespace Microsoft.ApplicationServer.Caching
         /// <summary>Removes every item of the region.</summary>
         public void ClearRegion(string region)
         {
-            lock (this.gate)
+            lock (_gate)
             {
-                this.Region(region).Clear();
+                Region(region).Clear();
             }
         }
 
@@ -168,35 +168,35 @@ namespace Microsoft.ApplicationServer.Caching
         /// <summary>All live items of the region.</summary>
         public IEnumerable<KeyValuePair<string, object>> GetObjectsInRegion(string region)
         {
-            return this.Collect(region, tags => true);
+            return Collect(region, tags => true);
         }
 
         /// <summary>Live items of the region carrying the tag.</summary>
         public IEnumerable<KeyValuePair<string, object>> GetObjectsByTag(DataCacheTag tag, string region)
         {
-            return this.Collect(region, tags => tags.Contains(tag));
+            return Collect(region, tags => tags.Contains(tag));
         }
 
         /// <summary>Live items of the region carrying any of the tags.</summary>
         public IEnumerable<KeyValuePair<string, object>> GetObjectsByAnyTag(IEnumerable<DataCacheTag> tags, string region)
         {
             var wanted = tags.ToList();
-            return this.Collect(region, itemTags => wanted.Any(itemTags.Contains));
+            return Collect(region, itemTags => wanted.Any(itemTags.Contains));
         }
 
         /// <summary>Live items of the region carrying all of the tags.</summary>
         public IEnumerable<KeyValuePair<string, object>> GetObjectsByAllTags(IEnumerable<DataCacheTag> tags, string region)
         {
             var wanted = tags.ToList();
-            return this.Collect(region, itemTags => wanted.All(itemTags.Contains));
+            return Collect(region, itemTags => wanted.All(itemTags.Contains));
         }
 
         /// <summary>Makes the item expire the new timeout from now (Zero = never).</summary>
         public void ResetObjectTimeout(string key, TimeSpan newTimeout, string region)
         {
-            lock (this.gate)
+            lock (_gate)
             {
-                var entry = this.FindExisting(key, region);
+                var entry = FindExisting(key, region);
                 entry.Start = DateTime.UtcNow;
                 entry.Timeout = newTimeout;
             }
@@ -209,9 +209,9 @@ namespace Microsoft.ApplicationServer.Caching
 
         private List<KeyValuePair<string, object>> Collect(string region, Func<List<DataCacheTag>, bool> match)
         {
-            lock (this.gate)
+            lock (_gate)
             {
-                var items = this.Region(region);
+                var items = Region(region);
                 var result = new List<KeyValuePair<string, object>>();
                 foreach (var pair in items.ToList())
                 {
@@ -232,7 +232,7 @@ namespace Microsoft.ApplicationServer.Caching
         private Dictionary<string, Entry> Region(string region)
         {
             Dictionary<string, Entry> items;
-            if (region == null || !this.regions.TryGetValue(region, out items))
+            if (region == null || !_regions.TryGetValue(region, out items))
             {
                 throw new DataCacheException(DataCacheErrorCode.RegionDoesNotExist, "The region '" + region + "' does not exist.");
             }
@@ -242,12 +242,12 @@ namespace Microsoft.ApplicationServer.Caching
 
         private Dictionary<string, Entry> RegionOf(string key, string region)
         {
-            return this.Region(region ?? this.GetSystemRegionName(key));
+            return Region(region ?? GetSystemRegionName(key));
         }
 
         private Entry Find(string key, string region)
         {
-            var items = this.RegionOf(key, region);
+            var items = RegionOf(key, region);
             Entry entry;
             if (items.TryGetValue(key, out entry) && entry.IsExpired())
             {
@@ -260,7 +260,7 @@ namespace Microsoft.ApplicationServer.Caching
 
         private Entry FindExisting(string key, string region)
         {
-            var entry = this.Find(key, region);
+            var entry = Find(key, region);
             if (entry == null)
             {
                 throw new DataCacheException(DataCacheErrorCode.KeyDoesNotExist, "The key '" + key + "' does not exist.");
@@ -295,19 +295,19 @@ namespace Microsoft.ApplicationServer.Caching
 
             public Entry(object value, IEnumerable<DataCacheTag> tags, TimeSpan timeout)
             {
-                this.Value = value;
-                this.Tags = tags == null ? new List<DataCacheTag>() : tags.ToList();
-                this.Timeout = timeout;
+                Value = value;
+                Tags = tags == null ? new List<DataCacheTag>() : tags.ToList();
+                Timeout = timeout;
             }
 
             public bool IsExpired()
             {
-                return this.Timeout != TimeSpan.Zero && DateTime.UtcNow - this.Start >= this.Timeout;
+                return Timeout != TimeSpan.Zero && DateTime.UtcNow - Start >= Timeout;
             }
 
             public bool IsLocked()
             {
-                return this.LockHandle != null && DateTime.UtcNow - this.LockStart < this.LockTimeout;
+                return LockHandle != null && DateTime.UtcNow - LockStart < LockTimeout;
             }
         }
     }

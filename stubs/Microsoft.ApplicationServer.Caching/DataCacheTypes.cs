@@ -9,8 +9,8 @@ namespace Microsoft.ApplicationServer.Caching
     [Serializable]
     public class DataCacheItemVersion : IComparable<DataCacheItemVersion>
     {
-        private static long counter;
-        private readonly long number = Interlocked.Increment(ref counter);
+        private static long _counter;
+        private readonly long _number = Interlocked.Increment(ref _counter);
 
         internal DataCacheItemVersion()
         {
@@ -19,20 +19,20 @@ namespace Microsoft.ApplicationServer.Caching
         /// <summary>Compares two versions by their counter value; a null version sorts first.</summary>
         public int CompareTo(DataCacheItemVersion other)
         {
-            return other == null ? 1 : this.number.CompareTo(other.number);
+            return other == null ? 1 : _number.CompareTo(other._number);
         }
 
         /// <summary>True when the other object is a version with the same counter value.</summary>
         public override bool Equals(object obj)
         {
             var other = obj as DataCacheItemVersion;
-            return other != null && other.number == this.number;
+            return other != null && other._number == _number;
         }
 
         /// <summary>Hash of the counter value.</summary>
         public override int GetHashCode()
         {
-            return this.number.GetHashCode();
+            return _number.GetHashCode();
         }
     }
 
@@ -41,11 +41,11 @@ namespace Microsoft.ApplicationServer.Caching
     {
         internal DataCacheItem(string key, object value, string regionName, IEnumerable<DataCacheTag> tags, DataCacheItemVersion version)
         {
-            this.Key = key;
-            this.Value = value;
-            this.RegionName = regionName;
-            this.Tags = tags;
-            this.Version = version;
+            Key = key;
+            Value = value;
+            RegionName = regionName;
+            Tags = tags;
+            Version = version;
         }
 
         /// <summary>The item's key.</summary>
@@ -68,31 +68,31 @@ namespace Microsoft.ApplicationServer.Caching
     [Serializable]
     public class DataCacheTag
     {
-        private readonly string tag;
+        private readonly string _tag;
 
         /// <summary>Creates a tag from a string.</summary>
         public DataCacheTag(string tag)
         {
-            this.tag = tag;
+            _tag = tag;
         }
 
         /// <summary>True when the other object is a tag with the same string.</summary>
         public override bool Equals(object obj)
         {
             var other = obj as DataCacheTag;
-            return other != null && string.Equals(other.tag, this.tag);
+            return other != null && string.Equals(other._tag, _tag);
         }
 
         /// <summary>Hash of the tag string.</summary>
         public override int GetHashCode()
         {
-            return this.tag == null ? 0 : this.tag.GetHashCode();
+            return _tag == null ? 0 : _tag.GetHashCode();
         }
 
         /// <summary>The tag string.</summary>
         public override string ToString()
         {
-            return this.tag;
+            return _tag;
         }
     }
 
@@ -111,7 +111,7 @@ namespace Microsoft.ApplicationServer.Caching
         public DataCacheException(int errorCode, string message)
             : base(message)
         {
-            this.ErrorCode = errorCode;
+            ErrorCode = errorCode;
         }
 
         /// <summary>One of the DataCacheErrorCode values.</summary>
