@@ -57,7 +57,7 @@ namespace CacheProvider.Tests
         /// <summary>
         /// Stores the item with a SQL dependency and a callback, and returns the dependency made for it.
         /// </summary>
-        private SqlDependency PutWithDependency(string key, string connectionString)
+        private SqlDependency PutWithDependency(string key, string connectionString, ThreadOption threadOption = ThreadOption.PublisherThread)
         {
             var dependencyInfo = new DependencyInfo(CacheDependencyTypes.SQLDependency) { DBConnectionString = connectionString };
             EventHandler<CacheProviderErrorEventArgs> handler = (sender, e) => _errors.Add(e);
@@ -65,7 +65,7 @@ namespace CacheProvider.Tests
             try
             {
                 Assert.True(CacheBroker.Put<string>(key, "value", null, TimeSpan.FromMinutes(1), null, dependencyInfo,
-                    state => _callbackStates.Add(state), key + " state", ThreadOption.PublisherThread, true));
+                    state => CallbackRan(state), key + " state", threadOption, true));
             }
             finally
             {
@@ -73,6 +73,14 @@ namespace CacheProvider.Tests
             }
 
             return ManagerField<List<SqlDependency>>("_dependenciesCollection").LastOrDefault();
+        }
+
+        private void CallbackRan(string state)
+        {
+            lock (_callbackStates)
+            {
+                _callbackStates.Add(state + " on thread " + Thread.CurrentThread.ManagedThreadId);
+            }
         }
 
         private static IEnumerable<string> TrackedKeys()
@@ -90,7 +98,7 @@ namespace CacheProvider.Tests
             Notify(dependency, SqlNotificationInfo.Update);
 
             Assert.Null(CacheBroker.Get("sql-changed"));
-            Assert.Equal(new[] { "sql-changed state" }, _callbackStates);
+            Assert.Equal(new[] { "sql-changed state on thread " + Thread.CurrentThread.ManagedThreadId }, _callbackStates);
             Assert.DoesNotContain("sql-changed", TrackedKeys());
         }
 
@@ -103,10 +111,12 @@ namespace CacheProvider.Tests
             Assert.Equal("value", CacheBroker.Get("sql-delayed"));
             Assert.True(WaitFor(() => CacheBroker.Get("sql-delayed") == null));
 
-            SqlDependency rewritten = PutWithDependency("sql-rewritten", ConnectionString);
+            SqlDependency rewritten = PutWithDependency("sql-rewritten", ConnectionString, ThreadOption.BackgroundThread);
             Assert.True(CacheBroker.Put("sql-rewritten", "newer"));
             Notify(rewritten, SqlNotificationInfo.Update);
             Assert.Equal("newer", CacheBroker.Get("sql-rewritten"));
+            string testThread = " on thread " + Thread.CurrentThread.ManagedThreadId;
+            Assert.True(WaitFor(() => _callbackStates.ToArray().Any(state => state.StartsWith("sql-rewritten state") && !state.EndsWith(testThread))));
 
             SqlDependency failed = PutWithDependency("sql-error", ConnectionString);
             EventHandler<CacheProviderErrorEventArgs> handler = (sender, e) => _errors.Add(e);
