@@ -97,7 +97,7 @@ namespace CacheProvider.AppFabric
 
         private bool PutItem(string key, object value, TimeSpan timeout, IEnumerable<string> cacheTags, string regionName)
         {
-            return Execute(key, cache => cache.Put(key, value, timeout, ToTags(cacheTags), regionName), null) != null;
+            return PutItem<object>(key, value, regionName, timeout, cacheTags, null, null, null, ThreadOption.PublisherThread, false);
         }
 
         private bool PutItem<T>(string key, object value, string regionName, TimeSpan timeout, IEnumerable<string> cacheTags,
@@ -533,7 +533,15 @@ namespace CacheProvider.AppFabric
 
         public override void RemoveAll()
         {
-            Execute(null, cache => cache.GetSystemRegions().All(region => ClearRegion(region)), false);
+            Execute(null, cache =>
+                {
+                    foreach (string region in cache.GetSystemRegions())
+                    {
+                        cache.ClearRegion(region);
+                    }
+
+                    return true;
+                }, false);
             _monitoringManager.RemoveAllDependencyTrackers();
         }
 

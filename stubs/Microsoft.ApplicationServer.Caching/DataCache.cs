@@ -276,7 +276,7 @@ namespace Microsoft.ApplicationServer.Caching
                 throw new DataCacheException(DataCacheErrorCode.ObjectNotLocked, "The object with key '" + key + "' is not locked.");
             }
 
-            if (lockHandle == null || lockHandle != entry.LockHandle)
+            if (lockHandle != entry.LockHandle)
             {
                 throw new DataCacheException(DataCacheErrorCode.InvalidCacheLockHandle, "The lock handle for key '" + key + "' is not valid.");
             }
