@@ -137,6 +137,12 @@ namespace CacheProvider.Tests
             string systemRegion = CacheBroker.GetSystemRegionName("region-system");
             Assert.Contains(systemRegion, CacheBroker.GetSystemRegions());
             Assert.Contains("region-system", Keys(CacheBroker.GetObjectsInRegion(systemRegion)));
+
+            Assert.True(CacheBroker.CreateRegion("regions-all"));
+            Assert.True(CacheBroker.Put("region-all", 5, "regions-all"));
+            CacheBroker.RemoveAll();
+            Assert.Null(CacheBroker.Get("region-system"));
+            Assert.Empty(CacheBroker.GetObjectsInRegion("regions-all"));
         }
 
         [Fact]

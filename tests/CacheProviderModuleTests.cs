@@ -45,13 +45,48 @@ namespace CacheProvider.Tests
                 return new[] { HttpRuntime.CodegenDir, Path.Combine(setup.CachePath, setup.ApplicationName) };
             }
 
-            public string PutAndRequest()
+            public string[] PutAndRequest()
             {
-                CacheBroker.Put("/page.html", Encoding.UTF8.GetBytes("from the cache"));
+                CacheBroker.Put("/page.html", Tuple.Create("application/json", "iso-8859-1", Encoding.UTF8.GetBytes("from the cache")));
+                return new[] { Request("", "GET"), Request("id=2", "GET"), Request("", "POST") };
+            }
+
+            private static string Request(string query, string verb)
+            {
                 using (var writer = new StringWriter())
                 {
-                    HttpRuntime.ProcessRequest(new SimpleWorkerRequest("page.html", "", writer));
-                    return writer.ToString();
+                    var request = new RecordingRequest(query, verb, writer);
+                    HttpRuntime.ProcessRequest(request);
+                    return request.ContentType + " " + writer;
+                }
+            }
+        }
+
+        /// <summary>
+        /// A request for page.html that records the content type of its response.
+        /// </summary>
+        public class RecordingRequest : SimpleWorkerRequest
+        {
+            private readonly string _verb;
+
+            public RecordingRequest(string query, string verb, TextWriter output)
+                : base("page.html", query, output)
+            {
+                _verb = verb;
+            }
+
+            public string ContentType { get; private set; }
+
+            public override string GetHttpVerbName()
+            {
+                return _verb;
+            }
+
+            public override void SendKnownResponseHeader(int index, string value)
+            {
+                if (index == HeaderContentType)
+                {
+                    ContentType = value;
                 }
             }
         }
@@ -76,7 +111,10 @@ namespace CacheProvider.Tests
                 var host = (Host)ApplicationHost.CreateApplicationHost(typeof(Host), "/", folder);
                 try
                 {
-                    Assert.Equal("from the cache", host.PutAndRequest());
+                    string[] responses = host.PutAndRequest();
+                    Assert.Equal("application/json; charset=iso-8859-1 from the cache", responses[0]);
+                    Assert.Equal("text/html from the file", responses[1]);
+                    Assert.DoesNotContain("from the cache", responses[2]);
                 }
                 finally
                 {

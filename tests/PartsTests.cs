@@ -38,11 +38,14 @@ namespace CacheProvider.Tests
             var dependencyInfo = new DependencyInfo(CacheDependencyTypes.SQLDependency);
             var command = new SqlCommand("GetOrders");
             command.Parameters.Add(new SqlParameter("@customerId", 42));
+            command.Parameters.Add(new SqlParameter("@region", DBNull.Value));
+            command.Parameters.Add(new SqlParameter("@total", SqlDbType.Int) { Direction = ParameterDirection.Output });
             dependencyInfo.DbCommands = new List<DbCommand> { command };
 
             DBCommandInfo commandInfo = Assert.Single(dependencyInfo.DbCommandInfos);
             Assert.Equal("GetOrders", commandInfo.StoredProcedureName);
-            Assert.Equal(Tuple.Create("@customerId", "42"), Assert.Single(commandInfo.Parameters));
+            Assert.Equal(new[] { Tuple.Create("@customerId", "42"), Tuple.Create("@region", (string)null), Tuple.Create("@total", (string)null) },
+                commandInfo.Parameters);
 
             var stream = new MemoryStream();
             new BinaryFormatter().Serialize(stream, dependencyInfo);
@@ -56,6 +59,10 @@ namespace CacheProvider.Tests
             Assert.Equal(CommandType.StoredProcedure, restored.CommandType);
             Assert.Equal("@customerId", restored.Parameters[0].ParameterName);
             Assert.Equal("42", restored.Parameters[0].Value);
+            Assert.Equal(DBNull.Value, restored.Parameters[1].Value);
+
+            var files = new List<string> { "orders.xml" };
+            Assert.Same(files, new DependencyInfo(CacheDependencyTypes.FileNCacheKey) { Files = files }.Files);
         }
 
         [Fact]
@@ -110,6 +117,10 @@ namespace CacheProvider.Tests
 
             Assert.Equal(1, context.Posts);
             Assert.Equal(7, received);
+
+            var posted = new ManualResetEventSlim();
+            new UIThreadCallback<int>().InvokeAction(value => posted.Set(), 8);
+            Assert.True(posted.Wait(TimeSpan.FromSeconds(5)));
         }
     }
 }

@@ -137,6 +137,21 @@ namespace CacheProvider.Tests
             Assert.Contains(_errors, error => error.CacheKey == "sql-no-connection" && error.ErrorMessage.Contains("DBConnectionString"));
             Assert.DoesNotContain("sql-no-connection", TrackedKeys());
 
+            CacheBroker.SetNamedCache("orders");
+            SqlDependency inOrders = PutWithDependency("sql-orders", ConnectionString);
+            CacheBroker.SetDefaultCache();
+            Notify(inOrders, SqlNotificationInfo.Update);
+            Assert.Equal("default", CacheBroker.Provider.CacheName);
+            CacheBroker.SetNamedCache("orders");
+            try
+            {
+                Assert.Null(CacheBroker.Get("sql-orders"));
+            }
+            finally
+            {
+                CacheBroker.SetDefaultCache();
+            }
+
             PutWithDependency("sql-removed", ConnectionString);
             Assert.True(CacheBroker.Remove("sql-removed"));
             Assert.DoesNotContain("sql-removed", TrackedKeys());

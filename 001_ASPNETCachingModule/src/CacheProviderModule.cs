@@ -34,7 +34,7 @@ namespace ASPNETCachingModule
             var filter = ctx.Response.Filter as ResponseCacheFilter;
             if ( filter != null )
             {
-                CacheBroker.Put(ctx.Request.FilePath, filter.GetResponseData());
+                CacheBroker.Put(ctx.Request.RawUrl, Tuple.Create(ctx.Response.ContentType, ctx.Response.Charset, filter.GetResponseData()));
             }
         }
         private static void ContextResolveRequestCache(object sender, EventArgs e)
@@ -45,8 +45,9 @@ namespace ASPNETCachingModule
                 var ctx = app.Context;
 
                 if ( ctx.Request.IsAuthenticated ) { return; }
+                if ( ctx.Request.HttpMethod != "GET" ) { return; }
 
-                var buffer = CacheBroker.Get(ctx.Request.FilePath) as byte[];
+                var buffer = CacheBroker.Get(ctx.Request.RawUrl) as Tuple<string, string, byte[]>;
 
                 if (buffer == null)
                 {
@@ -56,7 +57,9 @@ namespace ASPNETCachingModule
                 }
                 
                 ctx.Response.ClearContent();
-                ctx.Response.BinaryWrite(buffer);
+                ctx.Response.ContentType = buffer.Item1;
+                ctx.Response.Charset = buffer.Item2;
+                ctx.Response.BinaryWrite(buffer.Item3);
                 app.CompleteRequest();
             }
         }

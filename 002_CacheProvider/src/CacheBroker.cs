@@ -32,13 +32,14 @@ namespace CacheProvider
 
         /// <summary>
         /// Performs a <see cref="SynchronizationContext.Post"/> call
-        /// (asynchronously invokes the delegate) with the current SyncrhonizationContext
+        /// (asynchronously invokes the delegate) with the current SyncrhonizationContext,
+        /// or on the thread pool when the thread has none
         /// </summary>
         /// <param name="action">The <see cref="Action{T}"/> to call.</param>
         /// <param name="argument">The payload to pass to the <paramref name="action"/> call.</param>
         public void InvokeAction(Action<TPayload> action, TPayload argument)
         {
-            SynchronizationContext.Current.Post(x => action((TPayload)x), argument);
+            (SynchronizationContext.Current ?? new SynchronizationContext()).Post(x => action((TPayload)x), argument);
         }
     }
     ///<summary>

@@ -84,9 +84,10 @@ namespace CacheProvider
         public abstract bool IsCacheVersionSame(object cacheItemVersion, object otherCacheItemVersion);
 
         /// <summary>
-        /// Compares a cache item version with the version of the item stored under the key.
+        /// Compares a cache item version with the version of the item stored under the key in the named cache
+        /// (the current one when null or empty).
         /// </summary>
-        public abstract bool IsCacheVersionSame(object cacheItemVersion, string key, string regionName);
+        public abstract bool IsCacheVersionSame(object cacheItemVersion, string key, string regionName, string cacheName);
 
         /// <summary>
         /// Stores the item, overwriting an existing one.
@@ -346,6 +347,11 @@ namespace CacheProvider
         /// Removes the item.
         /// </summary>
         public abstract bool Remove(string key, string regionName);
+
+        /// <summary>
+        /// Removes the item from the named cache (the current one when null or empty), leaving the current one as it is.
+        /// </summary>
+        public abstract bool Remove(string key, string regionName, string cacheName);
 
         /// <summary>
         /// Removes all items.

@@ -344,7 +344,7 @@ namespace CacheProvider
                     if (_cacheProvider.IsCacheItemVersioningSupported)
                     {
                         areCacheItemVersionsSame = _cacheProvider.IsCacheVersionSame(depInfo.CacheItemDataVersion,
-                        depInfo.Key, depInfo.RegionName);
+                        depInfo.Key, depInfo.RegionName, depInfo.NamedCache);
                     }
                     else
                     {
@@ -359,36 +359,15 @@ namespace CacheProvider
                                 _cacheProvider.LoggingCategory, 1, 4, TraceEventType.Information, depInfo.Key);
                         }
 
-                        String currentNamedCache = string.Empty;
-
-                        if (_cacheProvider.IsNamedCacheSupported)
-                        {
-                            // Let me store the current value here
-                            currentNamedCache = _cacheProvider.CacheName;
-                        }
-
-                        // Named cache and regionname, no locking is required as this cache provider
-                        // provider methods are thread safe
-                        if (_cacheProvider.IsNamedCacheSupported && !string.IsNullOrEmpty(depInfo.NamedCache) &&
-                            !currentNamedCache.Equals(depInfo.NamedCache))
-                        {
-                            _cacheProvider.SetNamedCache(depInfo.NamedCache);
-                        }
-
+                        // The item is removed from its own named cache: the provider's current named cache,
+                        // which other threads are using, is not switched
                         if (_cacheProvider.IsRegionSupported && !string.IsNullOrEmpty(depInfo.RegionName))
                         {
-                            _cacheProvider.Remove(depInfo.Key, depInfo.RegionName);
+                            _cacheProvider.Remove(depInfo.Key, depInfo.RegionName, depInfo.NamedCache);
                         }
                         else
                         {
-                            _cacheProvider.Remove(depInfo.Key);
-                        }
-
-                        // Reset to original value after doing the changes
-                        if (_cacheProvider.IsNamedCacheSupported && !string.IsNullOrEmpty(currentNamedCache) &&
-                            !currentNamedCache.Equals(depInfo.NamedCache))
-                        {
-                            _cacheProvider.SetNamedCache(currentNamedCache);
+                            _cacheProvider.Remove(depInfo.Key, null, depInfo.NamedCache);
                         }
                     }
 

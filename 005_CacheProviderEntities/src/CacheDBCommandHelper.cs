@@ -22,7 +22,8 @@ namespace CacheProviderEntities
                 {
                     foreach (SqlParameter sqlDbParameter in dbCommand.Parameters)
                     {
-                        dbCommandInfo.Parameters.Add(new Tuple<string, string>(sqlDbParameter.ParameterName, sqlDbParameter.Value.ToString()));
+                        dbCommandInfo.Parameters.Add(new Tuple<string, string>(sqlDbParameter.ParameterName,
+                            sqlDbParameter.Value == null || sqlDbParameter.Value == DBNull.Value ? null : sqlDbParameter.Value.ToString()));
                     }
                 }
 
@@ -52,7 +53,7 @@ namespace CacheProviderEntities
                 {
                     foreach (var parameter in dbCommandInfo.Parameters)
                     {
-                        sqlCommand.Parameters.Add(new SqlParameter(parameter.Item1, parameter.Item2));
+                        sqlCommand.Parameters.Add(new SqlParameter(parameter.Item1, (object)parameter.Item2 ?? DBNull.Value));
                     }
 
                     sqlCommands.Add(sqlCommand);

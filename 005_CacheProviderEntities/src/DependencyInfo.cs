@@ -30,7 +30,7 @@ namespace CacheProviderEntities
             get { return _files; }
             set
             {
-                if (_cacheDependencyType != CacheDependencyTypes.File)
+                if (_cacheDependencyType != CacheDependencyTypes.File && _cacheDependencyType != CacheDependencyTypes.FileNCacheKey)
                 {
                     throw new InvalidOperationException(
                         String.Format("Setting Files property for CacheDependencyType: {0} is invalid", _cacheDependencyType));

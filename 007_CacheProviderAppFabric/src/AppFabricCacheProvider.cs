@@ -23,6 +23,7 @@ namespace CacheProvider.AppFabric
 
         private readonly Dictionary<Guid, DataCacheLockHandle> _lockHandles = new Dictionary<Guid, DataCacheLockHandle>();
         private readonly List<string> _monitoredConnectionStrings = new List<string>();
+        private readonly HashSet<KeyValuePair<string, string>> _userRegions = new HashSet<KeyValuePair<string, string>>();
 
         private DataCacheFactoryPool _dataCacheFactoryPool;
         private IDependencyMonitoringManager _monitoringManager;
@@ -58,11 +59,6 @@ namespace CacheProvider.AppFabric
 
         #region Helpers
 
-        private DataCache Cache
-        {
-            get { return _dataCacheFactoryPool.GetDataCacheFactory().GetCache(CacheName); }
-        }
-
         private TimeSpan DefaultTimeout
         {
             get { return TimeSpan.FromMilliseconds(DefaultExpirationTimeInMilliSeconds); }
@@ -80,13 +76,14 @@ namespace CacheProvider.AppFabric
         }
 
         /// <summary>
-        /// Runs the operation on the current cache; a refusal of the cache is published and gives the failed result.
+        /// Runs the operation on the named cache (the current one when null or empty); a refusal of the cache
+        /// is published and gives the failed result.
         /// </summary>
-        private T Execute<T>(string key, Func<DataCache, T> operation, T failedResult)
+        private T Execute<T>(string key, Func<DataCache, T> operation, T failedResult, string cacheName = null)
         {
             try
             {
-                return operation(Cache);
+                return operation(_dataCacheFactoryPool.GetDataCacheFactory().GetCache(string.IsNullOrEmpty(cacheName) ? CacheName : cacheName));
             }
             catch (DataCacheException exception)
             {
@@ -166,14 +163,15 @@ namespace CacheProvider.AppFabric
                 cache => cache.PutAndUnlock(key, value, GetLockHandle(lockId), timeout, ToTags(cacheTags), regionName), null) != null);
         }
 
-        private bool RemoveItem(string key, string regionName, Func<DataCache, bool> remove)
+        private bool RemoveItem(string key, string regionName, Func<DataCache, bool> remove, string cacheName = null)
         {
-            bool retval = Execute(key, remove, false);
+            cacheName = string.IsNullOrEmpty(cacheName) ? CacheName : cacheName;
+            bool retval = Execute(key, remove, false, cacheName);
 
             // The trackers' own copy has no tracker, and is removed while the trackers are read
             if (key != _cacheClientNodeIdentifier)
             {
-                _monitoringManager.RemoveSqlDependency(key, CacheName, regionName, null);
+                _monitoringManager.RemoveSqlDependency(key, cacheName, regionName, null);
             }
 
             return retval;
@@ -218,9 +216,9 @@ namespace CacheProvider.AppFabric
             return Equals(cacheItemVersion, otherCacheItemVersion);
         }
 
-        public override bool IsCacheVersionSame(object cacheItemVersion, string key, string regionName)
+        public override bool IsCacheVersionSame(object cacheItemVersion, string key, string regionName, string cacheName)
         {
-            DataCacheItem item = Execute(key, cache => cache.GetCacheItem(key, regionName), null);
+            DataCacheItem item = Execute(key, cache => cache.GetCacheItem(key, regionName), null, cacheName);
             return item != null && item.Version.Equals(cacheItemVersion);
         }
 
@@ -284,19 +282,21 @@ namespace CacheProvider.AppFabric
 
         public override IDictionary<string, object> Get(params string[] keys)
         {
-            var retval = new Dictionary<string, object>();
-            DataCache cache = Cache;
-
-            foreach (string key in keys)
-            {
-                object value = cache.Get(key, null);
-                if (value != null)
+            return Execute(null, cache =>
                 {
-                    retval[key] = value;
-                }
-            }
+                    var retval = new Dictionary<string, object>();
 
-            return retval;
+                    foreach (string key in keys)
+                    {
+                        object value = cache.Get(key, null);
+                        if (value != null)
+                        {
+                            retval[key] = value;
+                        }
+                    }
+
+                    return retval;
+                }, null);
         }
 
         public override T Get<T>(string key)
@@ -370,12 +370,12 @@ namespace CacheProvider.AppFabric
 
         public override string GetSystemRegionName(string key)
         {
-            return Cache.GetSystemRegionName(key);
+            return Execute(key, cache => cache.GetSystemRegionName(key), null);
         }
 
         public override IEnumerable<string> GetSystemRegions()
         {
-            return Cache.GetSystemRegions();
+            return Execute(null, cache => cache.GetSystemRegions(), null);
         }
 
         #endregion
@@ -531,22 +531,39 @@ namespace CacheProvider.AppFabric
             return RemoveItem(key, regionName, cache => cache.Remove(key, regionName));
         }
 
+        public override bool Remove(string key, string regionName, string cacheName)
+        {
+            return RemoveItem(key, regionName, cache => cache.Remove(key, regionName), cacheName);
+        }
+
         public override void RemoveAll()
         {
+            string cacheName = CacheName;
+            List<string> userRegions;
+            lock (_userRegions)
+            {
+                userRegions = _userRegions.Where(region => region.Key == cacheName).Select(region => region.Value).ToList();
+            }
+
             Execute(null, cache =>
                 {
-                    foreach (string region in cache.GetSystemRegions())
+                    foreach (string region in cache.GetSystemRegions().Concat(userRegions))
                     {
                         cache.ClearRegion(region);
                     }
 
                     return true;
-                }, false);
+                }, false, cacheName);
             _monitoringManager.RemoveAllDependencyTrackers();
         }
 
         public override bool RemoveRegion(string regionName)
         {
+            lock (_userRegions)
+            {
+                _userRegions.Remove(new KeyValuePair<string, string>(CacheName, regionName));
+            }
+
             return Execute(regionName, cache => cache.RemoveRegion(regionName), false);
         }
 
@@ -575,7 +592,17 @@ namespace CacheProvider.AppFabric
 
         public override bool CreateRegion(string regionName)
         {
-            return Execute(regionName, cache => cache.CreateRegion(regionName), false);
+            string cacheName = CacheName;
+            return Execute(regionName, cache =>
+                {
+                    bool retval = cache.CreateRegion(regionName);
+                    lock (_userRegions)
+                    {
+                        _userRegions.Add(new KeyValuePair<string, string>(cacheName, regionName));
+                    }
+
+                    return retval;
+                }, false, cacheName);
         }
 
         public override void SetNamedCache(string cacheName)
