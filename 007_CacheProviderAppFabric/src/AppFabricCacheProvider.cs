@@ -528,7 +528,7 @@ namespace CacheProvider.AppFabric
 
         public override bool Remove(string key, string regionName)
         {
-            return RemoveItem(key, regionName, cache => cache.Remove(key, regionName));
+            return Remove(key, regionName, null);
         }
 
         public override bool Remove(string key, string regionName, string cacheName)
