@@ -7,8 +7,6 @@ using CacheProviderInterfaces;
 using System.Collections;
 using System.Linq;
 using Castle.Windsor.Installer;
-using Castle.Windsor.Configuration;
-using Castle.Windsor.Configuration.Interpreters;
 
 namespace DIContainerProvider
 {
@@ -79,8 +77,6 @@ namespace DIContainerProvider
                 resource = new AssemblyResource(configurationPath);
             else
                 resource = new FileResource(configurationPath);
-
-            IConfigurationInterpreter interpreter = new XmlInterpreter(resource);
 
             if (_windsorContainer == null)
                 _windsorContainer = new WindsorContainer();
