@@ -130,7 +130,7 @@ namespace CacheProvider
             if ((null != _providerInstance) && (null != _providerInstance.LogWriter))
             {
                 string message = string.Format("Cache with key {0} is having error:{1}", cacheProviderErrorEventArgs.CacheKey, cacheProviderErrorEventArgs.ErrorMessage);
-                _providerInstance.LogWriter.Write(message, "TomcatLogging", 1, 5, System.Diagnostics.TraceEventType.Error, cacheProviderErrorEventArgs.CacheKey);
+                _providerInstance.LogWriter.Write(message, "TomcatLogging", 1, (int)CacheOperation.Error, System.Diagnostics.TraceEventType.Error, cacheProviderErrorEventArgs.CacheKey);
             }
             if (null != CacheProviderErrorEvent)
             {

@@ -292,7 +292,7 @@ namespace CacheProvider
                         ConfigurationManager.AppSettings["ApplicationName"], key, regionName, cacheName);
                     if (_logWriter != null)
                     {
-                        _logWriter.Write(message, _cacheProvider.LoggingCategory, 1, 4, TraceEventType.Critical, key);
+                        _logWriter.Write(message, _cacheProvider.LoggingCategory, 1, (int)CacheOperation.CacheNotification, TraceEventType.Critical, key);
                     }
                 }
             }
@@ -336,7 +336,7 @@ namespace CacheProvider
 
                     if (_logWriter != null)
                     {
-                        _logWriter.Write(message, _cacheProvider.LoggingCategory, 1, 4, TraceEventType.Information, depInfo.Key);
+                        _logWriter.Write(message, _cacheProvider.LoggingCategory, 1, (int)CacheOperation.CacheNotification, TraceEventType.Information, depInfo.Key);
                     }
 
                     bool areCacheItemVersionsSame = false;
@@ -356,7 +356,7 @@ namespace CacheProvider
                         if (_logWriter != null)
                         {
                             _logWriter.Write(string.Format("Cache Versions are still same. Hence, about to process it"),
-                                _cacheProvider.LoggingCategory, 1, 4, TraceEventType.Information, depInfo.Key);
+                                _cacheProvider.LoggingCategory, 1, (int)CacheOperation.CacheNotification, TraceEventType.Information, depInfo.Key);
                         }
 
                         // The item is removed from its own named cache: the provider's current named cache,

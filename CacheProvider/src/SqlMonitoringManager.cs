@@ -320,7 +320,7 @@ namespace CacheProvider
                                 {
                                     //Log only 1 time
                                     string message = string.Format("{0} - query registration enters into transaction deadlock.", command.CommandText);
-                                    _logWriter.Write(message, _cacheProvider.LoggingCategory, 1, 4, TraceEventType.Warning, key);
+                                    _logWriter.Write(message, _cacheProvider.LoggingCategory, 1, (int)CacheOperation.CacheNotification, TraceEventType.Warning, key);
                                 }
                                 //Wait until deadlock is resolved with a minimum of 1 seconds and max of 32 seconds
                                 //Max wait time is for 5 times retry in default case [see _valueof executeRetryCount
@@ -333,7 +333,7 @@ namespace CacheProvider
                                     //Wait for maximum 32 seconds 
                                     //log stating that it can't be registered 
                                     string message = string.Format("{0} - Query fails to register the dependency for key: {1}", command.CommandText, key);
-                                    _logWriter.Write(message, _cacheProvider.LoggingCategory, 1, 4, TraceEventType.Critical, key);
+                                    _logWriter.Write(message, _cacheProvider.LoggingCategory, 1, (int)CacheOperation.CacheNotification, TraceEventType.Critical, key);
                                     break;
                                 }
                             }
@@ -473,7 +473,7 @@ namespace CacheProvider
 
                         if (_logWriter != null)
                         {
-                            _logWriter.Write(message, _cacheProvider.LoggingCategory, 1, 4, TraceEventType.Critical, depInfo.Key);
+                            _logWriter.Write(message, _cacheProvider.LoggingCategory, 1, (int)CacheOperation.CacheNotification, TraceEventType.Critical, depInfo.Key);
                         }
 
                         // When a processing delay is configured, a one-shot timer hands the
