@@ -12,7 +12,8 @@ using Xunit;
 namespace CacheProvider.Tests
 {
     /// <summary>
-    /// Jobs 1 to 8 and 10 through CacheBroker, with the AppFabric provider of the test assembly's configuration.
+    /// Provider loading, items, regions, tags, locks, timeouts, named caches and error events through CacheBroker,
+    /// with the AppFabric provider of the test assembly's configuration.
     /// </summary>
     public class CacheBrokerTests
     {

@@ -17,7 +17,7 @@ using Xunit;
 namespace CacheProvider.Tests
 {
     /// <summary>
-    /// Jobs 12 to 15: DbCommand persistence, the Windsor container, the factory pool and UIThreadCallback.
+    /// DbCommand persistence, the Windsor container, the factory pool and UIThreadCallback.
     /// </summary>
     public class PartsTests
     {

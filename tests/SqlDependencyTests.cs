@@ -13,7 +13,7 @@ using Xunit;
 namespace CacheProvider.Tests
 {
     /// <summary>
-    /// Job 9 through CacheBroker. SQL Server can't run here: its change notification is stood in for by
+    /// SQL dependency invalidation through CacheBroker. SQL Server can't run here: its change notification is stood in for by
     /// calling Mono's internal SqlDependency.Invalidate on the dependency that AddSqlDependencies made.
     /// </summary>
     public class SqlDependencyTests
